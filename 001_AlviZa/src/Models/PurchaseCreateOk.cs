@@ -1,0 +1,3 @@
+namespace AlviZa.Models;
+
+public sealed record PurchaseCreateOk(string OrderId, string PayUrl, int Amount);

@@ -1,0 +1,3 @@
+namespace AlviZa.Models;
+
+public sealed record PurchaseStatusOk(string Status, string Key, string Tariff);

@@ -1,0 +1,3 @@
+namespace AlviZa.Service.Vpn;
+
+public sealed record TunnelStats(bool HasHandshake, long RxBytes, long TxBytes, long HandshakeAgeSec);
