@@ -639,7 +639,7 @@ namespace AlviZa.Service.Vpn
                     _apcGatedLast = null;
                     return;
                 }
-                if (decision.Lane == SafetyLane.Lane0 && decision.Confidence < 0.7)
+                if (decision.Lane == SafetyLane.Adaptation && decision.Confidence < 0.7)
                 {
                     if (_apcGatedLast != decision.Move)
                     {
