@@ -124,9 +124,9 @@ internal sealed class KillSwitchGuardian : IDisposable
         {
             // P1 — global loopback permits (V4 and V6).
             AddFlagPermit(KeyLoopbackV4, WfpNative.FWPM_LAYER_ALE_AUTH_CONNECT_V4, W_LOOPBACK, "P1 loopback v4",
-                WfpNative.FWPM_CONDITION_FLAGS, WfpNative.FWPM_CONDITION_FLAG_IS_LOOPBACK);
+                WfpNative.FWPM_CONDITION_FLAGS, WfpNative.FWP_CONDITION_FLAG_IS_LOOPBACK);
             AddFlagPermit(KeyLoopbackV6, WfpNative.FWPM_LAYER_ALE_AUTH_CONNECT_V6, W_LOOPBACK, "P1 loopback v6",
-                WfpNative.FWPM_CONDITION_FLAGS, WfpNative.FWPM_CONDITION_FLAG_IS_LOOPBACK);
+                WfpNative.FWPM_CONDITION_FLAGS, WfpNative.FWP_CONDITION_FLAG_IS_LOOPBACK);
 
             // P3 — connectivity to the endpoint literal+port over UDP.
             AddEndpointPermit(endpointV4, port);

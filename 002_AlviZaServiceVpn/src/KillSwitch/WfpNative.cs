@@ -11,12 +11,15 @@ internal static class WfpNative
     public const uint FWP_CONDITION_FLAG_IS_LOOPBACK = 0x00000001;
     public const uint FWPM_FILTER_FLAG_NONE = 0x00000000;
     public const uint FWPM_SESSION_FLAG_DYNAMIC = 0x00000001;
+    public const byte IPPROTO_UDP = 17;
+    public const uint RPC_C_AUTHN_WINNT = 10;
 
     public const uint ERROR_SUCCESS = 0;
     public const uint FWP_E_ALREADY_EXISTS = 0x80320009;
     public const uint FWP_E_FILTER_NOT_FOUND = 0x80320003;
     public const uint FWP_E_SUBLAYER_NOT_FOUND = 0x80320007;
     public const uint FWP_E_PROVIDER_NOT_FOUND = 0x80320008;
+    public const uint FWP_E_NOT_FOUND = 0x80320008;
 
     public enum FWP_DATA_TYPE : uint
     {
