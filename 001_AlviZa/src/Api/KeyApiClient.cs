@@ -123,7 +123,7 @@ public static class KeyApiClient
         {
             // Non-fatal: report as unavailable.
             return ApiOutcome<CloakUpgradeOk>.Ok(
-                new CloakUpgradeOk(false, 0, server: null, $"http_{resp.Code}"));
+                new CloakUpgradeOk(false, 0, Server: null, $"http_{resp.Code}"));
         }
 
         try
@@ -142,7 +142,7 @@ public static class KeyApiClient
         catch
         {
             return ApiOutcome<CloakUpgradeOk>.Ok(
-                new CloakUpgradeOk(false, 0, server: null, "malformed"));
+                new CloakUpgradeOk(false, 0, Server: null, "malformed"));
         }
     }
 

@@ -82,7 +82,7 @@ public static class ConnectBuilderStore
                 Mtu: dto.Mtu > 0 ? dto.Mtu : null,
                 KeepaliveSeconds: dto.Keepalive > 0 ? dto.Keepalive : null,
                 Dns: BuilderEnumX.DnsFromId(dto.Dns),
-                CustomDnsList: (dto.CustomDns ?? "").Split(',',
+                CustomDns: (dto.CustomDns ?? "").Split(',',
                     StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
                 Ipv6: BuilderEnumX.Ipv6FromId(dto.Ipv6),
                 Obfuscation: BuilderEnumX.MaskFromId(dto.Obfuscation)));

@@ -1,3 +1,3 @@
 namespace AlviZa.Models;
 
-public sealed record CloakUpgradeOk(bool Available, long Now, ApiServer Server, string Reason);
+public sealed record CloakUpgradeOk(bool Available, long Now, ApiServer? Server, string? Reason);
