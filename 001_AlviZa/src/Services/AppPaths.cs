@@ -13,7 +13,8 @@ public static class AppPaths
         get
         {
             var dir = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                Environment.GetFolderPath(
+                    Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
                 BuildIdentity.DirectoryName);
             Directory.CreateDirectory(dir);
             return dir;
