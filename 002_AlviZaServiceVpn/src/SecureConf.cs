@@ -1,6 +1,5 @@
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Text;
+using AlviZa.Service.Vpn.Apc;
 
 namespace AlviZa.Service.Vpn;
 
@@ -51,39 +50,9 @@ internal static class SecureConf
     {
         Directory.CreateDirectory(Dir);
         var bytes = Encoding.UTF8.GetBytes(config);
-        if (!OperatingSystem.IsWindows())
-        {
-            // The ACL types throw off Windows.
-            File.WriteAllBytes(path, bytes);
-            return;
-        }
-
-        if (File.Exists(path))
-            File.Delete(path);
-
-        var info = new FileInfo(path);
-        using var stream = info.Create(
-            FileMode.CreateNew,
-            FileSystemRights.CreateFiles | FileSystemRights.ListDirectory,
-            FileShare.None,
-            bufferSize: 4096,
-            FileOptions.WriteThrough,
-            BuildSecurity());
-        stream.Write(bytes, 0, bytes.Length);
-        stream.Flush(flushToDisk: true);
-    }
-
-    private static FileSecurity BuildSecurity()
-    {
-        var system = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-        var administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-        var security = new FileSecurity();
-        security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
-        security.SetOwner(system);
-        security.AddAccessRule(new FileSystemAccessRule(
-            system, FileSystemRights.FullControl, AccessControlType.Allow));
-        security.AddAccessRule(new FileSystemAccessRule(
-            administrators, FileSystemRights.FullControl, AccessControlType.Allow));
-        return security;
+        if (OperatingSystem.IsWindows())
+            ApcKnowledgeStore.WriteProtectedBytes(path, bytes);
+        else
+            File.WriteAllBytes(path, bytes); // the ACL types throw off Windows
     }
 }

@@ -68,7 +68,7 @@ internal static class ApcKnowledgeStore
         }
     }
 
-    private static void WriteProtectedBytes(string path, byte[] bytes)
+    internal static void WriteProtectedBytes(string path, byte[] bytes)
     {
         if (File.Exists(path))
             File.Delete(path);

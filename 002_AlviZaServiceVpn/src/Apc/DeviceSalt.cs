@@ -1,6 +1,4 @@
-using System.Security.AccessControl;
 using System.Security.Cryptography;
-using System.Security.Principal;
 
 namespace AlviZa.Service.Vpn.Apc;
 
@@ -49,18 +47,7 @@ internal static class DeviceSalt
             Directory.CreateDirectory(SecureConf.Dir);
             var final = FilePath;
             var tmp = final + ".tmp";
-            if (File.Exists(tmp)) File.Delete(tmp);
-            using (var stream = new FileInfo(tmp).Create(
-                FileMode.CreateNew,
-                FileSystemRights.CreateFiles | FileSystemRights.ListDirectory,
-                FileShare.None,
-                bufferSize: 4096,
-                FileOptions.WriteThrough,
-                BuildSecurity()))
-            {
-                stream.Write(sealedBytes, 0, sealedBytes.Length);
-                stream.Flush(flushToDisk: true);
-            }
+            ApcKnowledgeStore.WriteProtectedBytes(tmp, sealedBytes);
             File.Move(tmp, final, overwrite: true);
         }
         catch
@@ -68,17 +55,5 @@ internal static class DeviceSalt
             // best-effort: an unsaved salt still keys this process's fingerprints.
         }
         return salt;
-    }
-
-    private static FileSecurity BuildSecurity()
-    {
-        var system = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-        var administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-        var security = new FileSecurity();
-        security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
-        security.SetOwner(system);
-        security.AddAccessRule(new FileSystemAccessRule(system, FileSystemRights.FullControl, AccessControlType.Allow));
-        security.AddAccessRule(new FileSystemAccessRule(administrators, FileSystemRights.FullControl, AccessControlType.Allow));
-        return security;
     }
 }
