@@ -6,17 +6,20 @@ using KeyApiStub;
 namespace AlviZa.Tests;
 
 /// <summary>
-/// The key API stand-in, started once for the test assembly on a fixed port. KeyApi reads
-/// ALVIZA_API_URL once, so it is set here before anything touches KeyApi; the app's data
-/// folder (LocalApplicationData) goes to a temp folder.
+/// The key API stand-in, started once for the test assembly on a free loopback port that
+/// ALVIZA_API_URL points KeyApi at; the app's data folder (LocalApplicationData) goes to a temp folder.
 /// </summary>
 internal static class StubApi
 {
-    public const string Url = "http://127.0.0.1:5077";
+    public static readonly string Url;
     public static readonly KeyApiStubServer Server;
 
     static StubApi()
     {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        Url = $"http://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}";
+        probe.Stop();
         Environment.SetEnvironmentVariable("ALVIZA_API_URL", Url);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME",
             Path.Combine(Path.GetTempPath(), $"alviza-tests-{Environment.ProcessId}"));
