@@ -25,6 +25,7 @@ internal static class StubApi
     }
 }
 
+[Collection("AppFiles")]
 public class AppActivationPurchaseTests
 {
     private readonly KeyApiStubServer _stub = StubApi.Server;

@@ -18,13 +18,14 @@ public class ServiceHostTests
             await client.ConnectAsync(5000);
             using var writer = new StreamWriter(client, leaveOpen: true) { AutoFlush = true };
             using var reader = new StreamReader(client, leaveOpen: true);
-            var request = new IpcRequest { Cmd = "connect", Config = "[Interface]\nPostUp = calc.exe\n" };
-            await writer.WriteLineAsync(JsonSerializer.Serialize(request));
-            var response = JsonSerializer.Deserialize<IpcResponse>(await reader.ReadLineAsync() ?? "")!;
+            // Raw lines: the app links the same message types, so naming them here is ambiguous.
+            await writer.WriteLineAsync(JsonSerializer.Serialize(new { Cmd = "connect", Config = "[Interface]\nPostUp = calc.exe\n" }));
+            using var response = JsonDocument.Parse(await reader.ReadLineAsync() ?? "");
+            var root = response.RootElement;
 
-            Assert.False(response.Ok);
-            Assert.Equal("error", response.State);
-            Assert.StartsWith("invalid_config: ", response.Error);
+            Assert.False(root.GetProperty("Ok").GetBoolean());
+            Assert.Equal("error", root.GetProperty("State").GetString());
+            Assert.StartsWith("invalid_config: ", root.GetProperty("Error").GetString());
         }
         finally { host.Stop(); }
     }

@@ -29,6 +29,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         NavigateCommand = new RelayCommand(p => { if (p is Route r) Route = r; });
         GoHomeCommand = new RelayCommand(_ => Route = HasSession ? Route.Main : Route.Activation);
         ActivateCommand = new RelayCommand(_ => _ = ActivateAsync());
+        ConnectCommand = new RelayCommand(_ => _ = ConnectAsync());
+        DisconnectCommand = new RelayCommand(_ => _ = DisconnectAsync());
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
@@ -74,8 +76,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     /// <summary>The kept catalog as cards.</summary>
     public ObservableCollection<ServerCardVm> Servers { get; } = new();
 
-    /// <summary>The tunnel is up (no connect path yet).</summary>
-    public bool IsConnected { get; private set; }
+    /// <summary>The tunnel is up (<see cref="ConnectPhase"/> is Connected).</summary>
+    public bool IsConnected => ConnectPhase == ConnectPhase.Connected;
 
     /// <summary>
     /// The start: the kept session is shown at once (route Main), then its status is
@@ -162,6 +164,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         if (session == null) return;
         foreach (var s in session.Servers)
             Servers.Add(new ServerCardVm(s));
+        OnServersReplaced();
     }
 
     private static string FormatExpiry(long expiresAt)
