@@ -28,6 +28,7 @@ internal static class StubApi
     }
 }
 
+[Collection("AppFiles")]
 public class AppActivationPurchaseTests
 {
     private readonly KeyApiStubServer _stub = StubApi.Server;
