@@ -81,7 +81,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
     /// <summary>
     /// The start: the kept session is shown at once (route Main), then its status is
-    /// refreshed; without one the route is Activation.
+    /// refreshed; without one the route is Activation. With ConnectOnLaunch the connect
+    /// starts from the kept session beside the refresh (not awaited: it lasts while connected);
+    /// a refresh that drops the session takes the usual path back to Activation.
     /// </summary>
     public async Task StartAsync()
     {
@@ -91,6 +93,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             return;
         }
         Route = Route.Main;
+        if (FeatureFlags.ConnectOnLaunch) _ = ConnectAsync();
         await RefreshStatusAsync();
     }
 

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
+using AlviZa.Services;
 using AlviZa.ViewModels;
 
 namespace AlviZa.Views
@@ -29,6 +30,24 @@ namespace AlviZa.Views
         {
             InitializeComponent();
             _longPressTimer.Tick += OnLongPressElapsed;
+        }
+
+        // Отключение: с ConfirmDisconnect — только после подтверждения.
+        void OnDisconnect(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is not MainViewModel viewModel)
+            {
+                return;
+            }
+
+            if (FeatureFlags.ConfirmDisconnect
+                && MessageBox.Show("Отключиться от VPN?", "AlviZa",
+                    MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            {
+                return;
+            }
+
+            viewModel.DisconnectCommand.Execute(null);
         }
 
         void OnToggleTray(object sender, RoutedEventArgs e)

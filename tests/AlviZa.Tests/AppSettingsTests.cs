@@ -1,0 +1,56 @@
+using AlviZa.Services;
+using AlviZa.ViewModels;
+
+namespace AlviZa.Tests;
+
+[Collection("AppFiles")]
+public class AppSettingsTests
+{
+    public AppSettingsTests() => _ = StubApi.Server; // the key API stand-in and the temp data folder
+
+    [Fact]
+    public async Task ConnectOnLaunch_starts_connecting_from_the_kept_key()
+    {
+        SessionStore.Save(new StoredSession
+        {
+            Token = "test-token",
+            ExpiresAt = DateTimeOffset.UtcNow.AddDays(30).ToUnixTimeSeconds(),
+            Servers = [new StoredServer { Host = "192.0.2.1", Label = "192.0.2.1", Config = "[Interface]\n" }],
+        });
+        FeatureFlags.ConnectOnLaunch = true;
+        try
+        {
+            // No service on this pipe: the launch connect ends in manager_unavailable.
+            var vm = new MainViewModel { PipeName = "AlviZaTest-" + Guid.NewGuid().ToString("N") };
+
+            await vm.StartAsync();
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (vm.ConnectPhase is not (ConnectPhase.Error or ConnectPhase.Disconnected) && DateTime.UtcNow < deadline)
+                await Task.Delay(50);
+
+            Assert.Equal(ConnectPhase.Error, vm.ConnectPhase);
+            Assert.Contains("manager_unavailable", vm.ConnectMessage);
+        }
+        finally
+        {
+            FeatureFlags.ConnectOnLaunch = false;
+            SessionStore.Clear();
+        }
+    }
+
+    [Fact]
+    public void Theme_choices_survive_a_reload()
+    {
+        var kept = SettingsStore.Load();
+        try
+        {
+            SettingsStore.Save(new AppSettings { IsLight = true, AccentKey = "teal", Skin = "Glass", ConnectLayout = "Bottom" });
+
+            var loaded = SettingsStore.Load();
+
+            Assert.Equal((true, "teal", "Glass", "Bottom"),
+                (loaded.IsLight, loaded.AccentKey, loaded.Skin, loaded.ConnectLayout));
+        }
+        finally { SettingsStore.Save(kept); }
+    }
+}
