@@ -8,8 +8,10 @@ public class AppSettingsTests
 {
     public AppSettingsTests() => _ = StubApi.Server; // the key API stand-in and the temp data folder
 
-    [Fact]
-    public async Task ConnectOnLaunch_starts_connecting_from_the_kept_key()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task ConnectOnLaunch_connects_with_the_kept_key_unless_the_key_api_refuses_it(bool apiReachable)
     {
         SessionStore.Save(new StoredSession
         {
@@ -18,6 +20,8 @@ public class AppSettingsTests
             Servers = [new StoredServer { Host = "192.0.2.1", Label = "192.0.2.1", Config = "[Interface]\n" }],
         });
         FeatureFlags.ConnectOnLaunch = true;
+        // The stand-in refuses every token; with the key API out of reach the kept key stays active.
+        if (!apiReachable) Environment.SetEnvironmentVariable("ALVIZA_API_URL", "http://127.0.0.1:9");
         try
         {
             // No service on this pipe: the launch connect ends in manager_unavailable.
@@ -25,14 +29,20 @@ public class AppSettingsTests
 
             await vm.StartAsync();
             var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (vm.ConnectPhase is not (ConnectPhase.Error or ConnectPhase.Disconnected) && DateTime.UtcNow < deadline)
+            while (!apiReachable && vm.ConnectPhase != ConnectPhase.Error && DateTime.UtcNow < deadline)
                 await Task.Delay(50);
 
+            if (apiReachable)
+            {
+                Assert.Equal((Route.Activation, ConnectPhase.Disconnected), (vm.Route, vm.ConnectPhase));
+                return;
+            }
             Assert.Equal(ConnectPhase.Error, vm.ConnectPhase);
             Assert.Contains("manager_unavailable", vm.ConnectMessage);
         }
         finally
         {
+            Environment.SetEnvironmentVariable("ALVIZA_API_URL", StubApi.Url);
             FeatureFlags.ConnectOnLaunch = false;
             SessionStore.Clear();
         }

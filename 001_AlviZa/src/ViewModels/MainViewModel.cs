@@ -82,8 +82,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     /// <summary>
     /// The start: the kept session is shown at once (route Main), then its status is
     /// refreshed; without one the route is Activation. With ConnectOnLaunch the connect
-    /// starts from the kept session beside the refresh (not awaited: it lasts while connected);
-    /// a refresh that drops the session takes the usual path back to Activation.
+    /// starts once the refresh has kept the session (not awaited: it lasts while connected).
     /// </summary>
     public async Task StartAsync()
     {
@@ -93,8 +92,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             return;
         }
         Route = Route.Main;
-        if (FeatureFlags.ConnectOnLaunch) _ = ConnectAsync();
         await RefreshStatusAsync();
+        if (FeatureFlags.ConnectOnLaunch && HasSession) _ = ConnectAsync();
     }
 
     /// <summary>Loads the kept session, if any, into the view model.</summary>
@@ -152,6 +151,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         ClientEventLog.Warn("STATUS_DROP", error.ToString());
         SessionStore.Clear();
         ApplySession(null);
+        if (ConnectPhase is not ConnectPhase.Disconnected) _ = DisconnectAsync(); // no tunnel without a valid key
         ActivationMessage = Describe(error);
         ActivationPhase = ActivationPhase.Error;
         Route = Route.Activation;
