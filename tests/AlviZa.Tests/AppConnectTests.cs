@@ -40,7 +40,7 @@ public class AppConnectTests
         host?.Start();
         try
         {
-            var vm = WithCatalog(pipeName, ("192.0.2.1", "[Interface]\nPostUp = calc.exe\n"));
+            var vm = WithCatalog(pipeName, ("127.0.0.2", "[Interface]\nPostUp = calc.exe\n"));
 
             await vm.ConnectAsync();
 
@@ -74,7 +74,7 @@ public class AppConnectTests
         ConnectBuilderStore.SetAdvanced(new AdvancedParams(Mtu: 1300, KeepaliveSeconds: 20, Dns: DnsChoice.QUAD9));
         try
         {
-            var vm = WithCatalog(pipeName, ("192.0.2.1", Config("192.0.2.1")), ("192.0.2.2", Config("192.0.2.2")));
+            var vm = WithCatalog(pipeName, ("127.0.0.2", Config("127.0.0.2")), ("127.0.0.3", Config("127.0.0.3")));
             vm.SelectedServer = vm.Servers[1];
 
             await vm.ConnectAsync();
@@ -82,8 +82,8 @@ public class AppConnectTests
             var configs = requests.Where(r => r.GetProperty("Cmd").GetString() == "connect")
                 .Select(r => r.GetProperty("Config").GetString()!).ToList();
             Assert.Equal(2, configs.Count);
-            Assert.Contains("Endpoint = 192.0.2.2:51820", configs[0]);
-            Assert.Contains("Endpoint = 192.0.2.1:51820", configs[1]);
+            Assert.Contains("Endpoint = 127.0.0.3:51820", configs[0]);
+            Assert.Contains("Endpoint = 127.0.0.2:51820", configs[1]);
             Assert.Contains("MTU = 1300", configs[0]);
             Assert.Contains("DNS = 9.9.9.9, 149.112.112.112", configs[0]);
             Assert.Contains("PersistentKeepalive = 20", configs[0]);

@@ -17,7 +17,7 @@ public class AppSettingsTests
         {
             Token = "test-token",
             ExpiresAt = DateTimeOffset.UtcNow.AddDays(30).ToUnixTimeSeconds(),
-            Servers = [new StoredServer { Host = "192.0.2.1", Label = "192.0.2.1", Config = "[Interface]\n" }],
+            Servers = [new StoredServer { Host = "127.0.0.2", Label = "127.0.0.2", Config = "[Interface]\n" }],
         });
         FeatureFlags.ConnectOnLaunch = true;
         // The stand-in refuses every token; with the key API out of reach the kept key stays active.
