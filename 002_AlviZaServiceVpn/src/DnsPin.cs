@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 
@@ -13,8 +12,6 @@ internal static class DnsPin
     private const uint DNS_INTERFACE_SETTINGS_VERSION1 = 1;
     private const ulong DNS_SETTING_IPV6 = 0x0001;
     private const ulong DNS_SETTING_NAMESERVER = 0x0002;
-    private const int AdapterPollMs = 500;
-    private const int AdapterPolls = 60;
 
     /// <summary>The IP literals of the [Interface] <c>DNS =</c> line(s), in config order, and the same
     /// split into IPv4 and IPv6. Search domains (non-IP entries) are left to the tunnel.</summary>
@@ -53,24 +50,18 @@ internal static class DnsPin
         {
             var (servers, v4, v6) = ParseDns(config);
             if (servers.Count == 0) return;
-            for (int i = 0; i < AdapterPolls; i++)
+            var adapter = await EndpointBypass.WaitForAdapterAsync(tunnelAlias, ct).ConfigureAwait(false);
+            if (adapter == null)
             {
-                ct.ThrowIfCancellationRequested();
-                var adapter = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n =>
-                    n.Name.Equals(tunnelAlias, StringComparison.OrdinalIgnoreCase) && n.OperationalStatus == OperationalStatus.Up);
-                if (adapter != null)
-                {
-                    var guid = Guid.Parse(adapter.Id);
-                    uint rc4 = v4.Count == 0 ? 0 : SetNameServers(guid, v4, 0);
-                    uint rc6 = v6.Count == 0 ? 0 : SetNameServers(guid, v6, DNS_SETTING_IPV6);
-                    SvcLog.Write(rc4 == 0 && rc6 == 0
-                        ? $"dns: pinned {string.Join(",", servers)} on '{tunnelAlias}'"
-                        : $"dns: pin on '{tunnelAlias}' failed (v4 rc={rc4}, v6 rc={rc6})");
-                    return;
-                }
-                await Task.Delay(AdapterPollMs, ct).ConfigureAwait(false);
+                SvcLog.Write($"dns: adapter '{tunnelAlias}' did not come up — DNS not pinned");
+                return;
             }
-            SvcLog.Write($"dns: adapter '{tunnelAlias}' did not come up — DNS not pinned");
+            var guid = Guid.Parse(adapter.Id);
+            uint rc4 = v4.Count == 0 ? 0 : SetNameServers(guid, v4, 0);
+            uint rc6 = v6.Count == 0 ? 0 : SetNameServers(guid, v6, DNS_SETTING_IPV6);
+            SvcLog.Write(rc4 == 0 && rc6 == 0
+                ? $"dns: pinned {string.Join(",", servers)} on '{tunnelAlias}'"
+                : $"dns: pin on '{tunnelAlias}' failed (v4 rc={rc4}, v6 rc={rc6})");
         }
         catch (OperationCanceledException) { }
         catch (Exception e)

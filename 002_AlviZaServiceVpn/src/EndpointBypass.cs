@@ -50,12 +50,8 @@ internal static class EndpointBypass
     {
         try
         {
-            var host = ParseEndpointHost(config);
-            if (string.IsNullOrEmpty(host)) return null;
-            var endpoint = IPAddress.TryParse(host, out var literal)
-                ? literal
-                : Dns.GetHostAddresses(host, AddressFamily.InterNetwork).FirstOrDefault();
-            if (endpoint == null || endpoint.AddressFamily != AddressFamily.InterNetwork) return null;
+            var endpoint = ResolveEndpoint(config);
+            if (endpoint == null) return null;
 
             ulong tunnelLuid = ConvertInterfaceAliasToLuid(tunnelAlias, out var luid) == 0 ? luid : 0;
             MIB_IPFORWARD_ROW2? best = null;
@@ -125,26 +121,21 @@ internal static class EndpointBypass
     {
         try
         {
-            for (int i = 0; i < AdapterPolls; i++)
+            if (await WaitForAdapterAsync(tunnelAlias, ct).ConfigureAwait(false) == null)
             {
-                ct.ThrowIfCancellationRequested();
-                if (AdapterUp(tunnelAlias))
-                {
-                    var ep = ResolveEndpointAndGateway(config, tunnelAlias);
-                    if (ep == null)
-                    {
-                        SvcLog.Write("bypass: endpoint or non-tunnel gateway did not resolve — no /32 bypass");
-                        return;
-                    }
-                    bool ok = AddEndpointBypass(ep.Value.endpoint, ep.Value.gateway) && VerifyLongestPrefix(ep.Value.endpoint);
-                    SvcLog.Write(ok
-                        ? $"bypass: {ep.Value.endpoint}/32 via {ep.Value.gateway} in place"
-                        : $"bypass: {ep.Value.endpoint}/32 via {ep.Value.gateway} could not be added/verified");
-                    return;
-                }
-                await Task.Delay(AdapterPollMs, ct).ConfigureAwait(false);
+                SvcLog.Write($"bypass: adapter '{tunnelAlias}' did not come up — no /32 bypass");
+                return;
             }
-            SvcLog.Write($"bypass: adapter '{tunnelAlias}' did not come up — no /32 bypass");
+            var ep = ResolveEndpointAndGateway(config, tunnelAlias);
+            if (ep == null)
+            {
+                SvcLog.Write("bypass: endpoint or non-tunnel gateway did not resolve — no /32 bypass");
+                return;
+            }
+            bool ok = AddEndpointBypass(ep.Value.endpoint, ep.Value.gateway) && VerifyLongestPrefix(ep.Value.endpoint);
+            SvcLog.Write(ok
+                ? $"bypass: {ep.Value.endpoint}/32 via {ep.Value.gateway} in place"
+                : $"bypass: {ep.Value.endpoint}/32 via {ep.Value.gateway} could not be added/verified");
         }
         catch (OperationCanceledException) { }
         catch (Exception e)
@@ -158,12 +149,8 @@ internal static class EndpointBypass
     {
         try
         {
-            var host = config == null ? null : ParseEndpointHost(config);
-            if (string.IsNullOrEmpty(host)) return;
-            var endpoint = IPAddress.TryParse(host, out var literal)
-                ? literal
-                : Dns.GetHostAddresses(host, AddressFamily.InterNetwork).FirstOrDefault();
-            if (endpoint == null || endpoint.AddressFamily != AddressFamily.InterNetwork) return;
+            var endpoint = config == null ? null : ResolveEndpoint(config);
+            if (endpoint == null) return;
             uint ep = ToRaw(endpoint);
             foreach (var r in ForwardTable())
             {
@@ -175,9 +162,30 @@ internal static class EndpointBypass
         catch { }
     }
 
-    private static bool AdapterUp(string alias) =>
-        NetworkInterface.GetAllNetworkInterfaces().Any(n =>
-            n.Name.Equals(alias, StringComparison.OrdinalIgnoreCase) && n.OperationalStatus == OperationalStatus.Up);
+    /// <summary>The config's endpoint as an IPv4 address (a name is resolved); null when there is none.</summary>
+    private static IPAddress? ResolveEndpoint(string config)
+    {
+        var host = ParseEndpointHost(config);
+        if (string.IsNullOrEmpty(host)) return null;
+        var endpoint = IPAddress.TryParse(host, out var literal)
+            ? literal
+            : Dns.GetHostAddresses(host, AddressFamily.InterNetwork).FirstOrDefault();
+        return endpoint?.AddressFamily == AddressFamily.InterNetwork ? endpoint : null;
+    }
+
+    /// <summary>Polls until the adapter <paramref name="alias"/> is up (null after the polls run out).</summary>
+    internal static async Task<NetworkInterface?> WaitForAdapterAsync(string alias, CancellationToken ct)
+    {
+        for (int i = 0; i < AdapterPolls; i++)
+        {
+            ct.ThrowIfCancellationRequested();
+            var adapter = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n =>
+                n.Name.Equals(alias, StringComparison.OrdinalIgnoreCase) && n.OperationalStatus == OperationalStatus.Up);
+            if (adapter != null) return adapter;
+            await Task.Delay(AdapterPollMs, ct).ConfigureAwait(false);
+        }
+        return null;
+    }
 
     private static List<MIB_IPFORWARD_ROW2> ForwardTable()
     {

@@ -53,7 +53,10 @@ internal sealed class CleanProbeSource
 
     // True when an up, non-loopback interface other than the tunnel adapter
     // has an IPv4 gateway other than 0.0.0.0.
-    private static bool HasPhysicalUpGatewayedNic()
+    private static bool HasPhysicalUpGatewayedNic() => PhysicalUpGatewayedNic() != null;
+
+    /// <summary>The first such interface and its IPv4 gateway (the network under the tunnel).</summary>
+    internal static (NetworkInterface Nic, IPAddress Gateway)? PhysicalUpGatewayedNic()
     {
         foreach (var ni in NetworkInterface.GetAllNetworkInterfaces())
         {
@@ -66,13 +69,13 @@ internal sealed class CleanProbeSource
                 var addr = gw.Address;
                 if (addr.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) continue;
                 if (addr.Equals(System.Net.IPAddress.Any)) continue;
-                return true;
+                return (ni, addr);
             }
         }
-        return false;
+        return null;
     }
 
-    private static bool TcpReachable(IPAddress ip, int port)
+    internal static bool TcpReachable(IPAddress ip, int port)
     {
         try
         {

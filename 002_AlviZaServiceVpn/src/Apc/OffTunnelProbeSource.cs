@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.NetworkInformation;
-using System.Net.Sockets;
 
 namespace AlviZa.Service.Vpn.Apc;
 
@@ -33,7 +32,7 @@ internal sealed class OffTunnelProbeSource
             if (ping.Send(endpoint, TimeoutMs).Status == IPStatus.Success)
                 _last = OffTunnelProbeResult.Reachable;
             else
-                _last = TcpReachable(endpoint, AltPort)
+                _last = CleanProbeSource.TcpReachable(endpoint, AltPort)
                     ? OffTunnelProbeResult.AltPortOnly
                     : OffTunnelProbeResult.NoResponse;
         }
@@ -42,18 +41,5 @@ internal sealed class OffTunnelProbeSource
             _last = OffTunnelProbeResult.Error;
         }
         return _last;
-    }
-
-    private static bool TcpReachable(IPAddress ip, int port)
-    {
-        try
-        {
-            using var s = new Socket(ip.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-            var ar = s.BeginConnect(ip, port, null, null);
-            if (!ar.AsyncWaitHandle.WaitOne(TimeoutMs)) return false;
-            s.EndConnect(ar);
-            return s.Connected;
-        }
-        catch { return false; }
     }
 }

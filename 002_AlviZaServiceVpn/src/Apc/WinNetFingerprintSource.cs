@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 
 namespace AlviZa.Service.Vpn.Apc;
@@ -42,33 +40,22 @@ internal sealed class WinNetFingerprintSource
 
     private static WinNetFingerprint? Read()
     {
-        foreach (var ni in NetworkInterface.GetAllNetworkInterfaces())
-        {
-            if (string.Equals(ni.Name, "AlviZa", StringComparison.OrdinalIgnoreCase)) continue;
-            if (ni.OperationalStatus != OperationalStatus.Up) continue;
-            if (ni.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
-            var props = ni.GetIPProperties();
-            var gw = props.GatewayAddresses
-                .Select(g => g.Address)
-                .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !a.Equals(IPAddress.Any));
-            if (gw is null) continue;
-
-            string? dhcp = null;
-            if (OperatingSystem.IsWindows())
-                dhcp = props.DhcpServerAddresses.FirstOrDefault()?.ToString();
-
-            return new WinNetFingerprint(
-                GatewayMac: GatewayMac(gw),
-                Ssid: null,
-                Bssid: null,
-                InterfaceGuid: ni.Id,
-                GatewayIp: gw.ToString(),
-                DhcpServer: dhcp,
-                DnsSuffix: string.IsNullOrEmpty(props.DnsSuffix) ? null : props.DnsSuffix,
-                LinkType: ni.NetworkInterfaceType.ToString(),
-                ConnectionCategory: null);
-        }
-        return null;
+        if (CleanProbeSource.PhysicalUpGatewayedNic() is not { } found) return null;
+        var (ni, gw) = found;
+        var props = ni.GetIPProperties();
+        string? dhcp = null;
+        if (OperatingSystem.IsWindows())
+            dhcp = props.DhcpServerAddresses.FirstOrDefault()?.ToString();
+        return new WinNetFingerprint(
+            GatewayMac: GatewayMac(gw),
+            Ssid: null,
+            Bssid: null,
+            InterfaceGuid: ni.Id,
+            GatewayIp: gw.ToString(),
+            DhcpServer: dhcp,
+            DnsSuffix: string.IsNullOrEmpty(props.DnsSuffix) ? null : props.DnsSuffix,
+            LinkType: ni.NetworkInterfaceType.ToString(),
+            ConnectionCategory: null);
     }
 
     /// <summary>The gateway's MAC from the ARP cache (or an ARP request), Windows only.</summary>
