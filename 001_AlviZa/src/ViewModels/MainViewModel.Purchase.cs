@@ -90,8 +90,6 @@ public sealed partial class MainViewModel
         PurchasePayUrl = null;
         PurchaseMessage = "";
         PurchasePhase = PurchasePhase.EmailStep;
-        Raise(nameof(IsEmailStep));
-        Raise(nameof(IsDone));
         ClientEventLog.Info("PURCHASE", $"begin tariff={code}");
     }
 
