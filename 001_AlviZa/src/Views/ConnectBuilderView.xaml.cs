@@ -36,6 +36,8 @@ public partial class ConnectBuilderView : UserControl
         _primaryRows.Clear();
         _primaryRows[Protocol.AWG] = PrimaryAwg;
         _primaryRows[Protocol.WG] = PrimaryWg;
+        PrimaryAwg.Content = ProtocolNames.DisplayName(Protocol.AWG);
+        PrimaryWg.Content = ProtocolNames.DisplayName(Protocol.WG);
         PrimaryMoreList.Children.Clear();
         foreach (var p in new[] { Protocol.LINK, Protocol.SS, Protocol.REALITY })
         {
