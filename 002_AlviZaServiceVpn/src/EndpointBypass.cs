@@ -53,7 +53,7 @@ internal static class EndpointBypass
             var endpoint = ResolveEndpoint(config);
             if (endpoint == null) return null;
 
-            ulong tunnelLuid = ConvertInterfaceAliasToLuid(tunnelAlias, out var luid) == 0 ? luid : 0;
+            ulong tunnelLuid = KillSwitch.WfpNative.ConvertInterfaceAliasToLuid(tunnelAlias, out var luid) == 0 ? luid : 0;
             MIB_IPFORWARD_ROW2? best = null;
             uint bestMetric = uint.MaxValue;
             foreach (var row in ForwardTable())
@@ -257,7 +257,4 @@ internal static class EndpointBypass
     private static extern uint GetBestRoute2(nint interfaceLuid, uint interfaceIndex, nint sourceAddress,
         ref SOCKADDR_INET destinationAddress, uint addressSortOptions, out MIB_IPFORWARD_ROW2 bestRoute,
         out SOCKADDR_INET bestSourceAddress);
-
-    [DllImport("iphlpapi.dll", CharSet = CharSet.Unicode)]
-    private static extern uint ConvertInterfaceAliasToLuid(string interfaceAlias, out ulong interfaceLuid);
 }
