@@ -91,7 +91,7 @@ public class ApcKnowledgeTests
 
 public class SwapExecutorTests
 {
-    private sealed class FakeHost(string? rejection) : ISwapHost
+    private sealed class FakeHost(string? rejection, bool bypassOk = true) : ISwapHost
     {
         public List<string> Calls { get; } = [];
         public void WriteConf(string config) => Calls.Add("WriteConf:" + config);
@@ -103,7 +103,7 @@ public class SwapExecutorTests
         public void WriteStaged(string candidateConfig) => Calls.Add("WriteStaged");
         public bool PromoteStaged() { Calls.Add("PromoteStaged"); return true; }
         public void DeleteStaged() => Calls.Add("DeleteStaged");
-        public bool AddBypass(string config) { Calls.Add("AddBypass"); return true; }
+        public bool AddBypass(string config) { Calls.Add("AddBypass"); return bypassOk; }
     }
 
     private static readonly MoveContext Ctx = new("cand", "prev", "base", false, true, 1, "AscendCloak", SafetyLane.Adaptation);
@@ -114,6 +114,14 @@ public class SwapExecutorTests
         var host = new FakeHost("bad key");
         Assert.False(new SwapExecutor(host).PrepareAndInstall(Ctx));
         Assert.Equal(["Validate"], host.Calls);
+    }
+
+    [Fact]
+    public void PrepareAndInstall_BypassFails_DeletesStaged_InstallsNothing()
+    {
+        var host = new FakeHost(null, bypassOk: false);
+        Assert.False(new SwapExecutor(host).PrepareAndInstall(Ctx));
+        Assert.Equal(["Validate", "WriteStaged", "AddBypass", "DeleteStaged"], host.Calls);
     }
 
     [Fact]

@@ -218,7 +218,7 @@ internal sealed class KillSwitchGuardian : IDisposable
 
             var prov = ProviderKey;
             rc = WfpNative.FwpmProviderDeleteByKey0(_engine, ref prov);
-            if (rc != 0 && rc != WfpNative.FWP_E_NOT_FOUND) Check(rc, "FwpmProviderDeleteByKey0");
+            if (rc != 0 && rc != WfpNative.FWP_E_PROVIDER_NOT_FOUND) Check(rc, "FwpmProviderDeleteByKey0");
 
             Check(WfpNative.FwpmTransactionCommit0(_engine), "FwpmTransactionCommit0(remove)");
         }

@@ -18,8 +18,7 @@ internal static class WfpNative
     public const uint FWP_E_ALREADY_EXISTS = 0x80320009;
     public const uint FWP_E_FILTER_NOT_FOUND = 0x80320003;
     public const uint FWP_E_SUBLAYER_NOT_FOUND = 0x80320007;
-    public const uint FWP_E_PROVIDER_NOT_FOUND = 0x80320008;
-    public const uint FWP_E_NOT_FOUND = 0x80320008;
+    public const uint FWP_E_PROVIDER_NOT_FOUND = 0x80320005;
 
     public enum FWP_DATA_TYPE : uint
     {

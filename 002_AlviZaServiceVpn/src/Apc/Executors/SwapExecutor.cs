@@ -32,7 +32,7 @@ internal sealed class SwapExecutor
     {
         if (_host.ValidateCandidate(ctx.CandidateConfig, ctx.BaseConfig, ctx.IsHeavyAscent) is not null) return false;
         _host.WriteStaged(ctx.CandidateConfig);
-        _host.AddBypass(ctx.CandidateConfig);   // H5 amb-4: before install, else the tunnel self-sabotages
+        if (!_host.AddBypass(ctx.CandidateConfig)) { _host.DeleteStaged(); return false; }   // H5 amb-4: before install, else the tunnel self-sabotages
         if (!_host.PromoteStaged()) { _host.DeleteStaged(); return false; }
         _host.InstallAndStart();
         RepinAdapter(ctx.CandidateConfig);      // re-pin after the endpoint change
