@@ -12,7 +12,7 @@ internal static class ScmHelper
 {
     public const uint SERVICE_START_PENDING = 2u;
     public const uint SERVICE_RUNNING = 4u;
-    private const uint SERVICE_STOPPED = 1u;
+    public const uint SERVICE_STOPPED = 1u;
     private const uint SERVICE_STOP_PENDING = 3u;
 
     private const uint SC_MANAGER_CONNECT = 0x0001;

@@ -133,8 +133,8 @@ namespace AlviZa.Service.Vpn
             }
             if (heavyConfigText != null)
             {
-                var awg1rejection = ConfGuard.Validate(heavyConfigText);
-                if (awg1rejection != null) { SvcLog.Write($"connect: heavy (awg1) config rejected — {awg1rejection}; cloak ascent disarmed"); heavyConfigText = null; }
+                var awg1Rejection = ConfGuard.Validate(heavyConfigText);
+                if (awg1Rejection != null) { SvcLog.Write($"connect: heavy (awg1) config rejected — {awg1Rejection}; cloak ascent disarmed"); heavyConfigText = null; }
                 else
                 {
                     // Heavy is not free breadth: its masking constants must match the base config,
@@ -255,7 +255,7 @@ namespace AlviZa.Service.Vpn
                     return new IpcResponse { Ok = false, State = "error", Error = "tunnel_unreachable", CanFailover = true };
                 uint svc = ScmHelper.QueryState("AlviZa");
                 IpcResponse result;
-                if (svc == 0u || svc == 1u) // absent or explicit stop
+                if (svc == 0u || svc == ScmHelper.SERVICE_STOPPED) // absent or explicit stop
                 {
                     result = new IpcResponse { Ok = true, State = _wantConnected ? "connecting" : "disconnected" };
                 }
@@ -305,9 +305,9 @@ namespace AlviZa.Service.Vpn
                 if (stats == null || !stats.HasHandshake) return false;
                 var config = _lastConfig;
                 if (config == null) return false;
-                var (endpointHosts, _, _) = DnsPin.ParseDns(config);
-                if (endpointHosts.Count == 0) return false;
-                return await TunnelDataProbe.ThroughAwgAsync("AlviZa", endpointHosts, token).ConfigureAwait(false);
+                var (dnsServers, _, _) = DnsPin.ParseDns(config);
+                if (dnsServers.Count == 0) return false;
+                return await TunnelDataProbe.ThroughAwgAsync("AlviZa", dnsServers, token).ConfigureAwait(false);
             });
         }
 
@@ -327,8 +327,8 @@ namespace AlviZa.Service.Vpn
                 bool healthWarm = DateTime.UtcNow >= _healthIgnoreUntilUtc;
                 if (svc == ScmHelper.SERVICE_RUNNING && healthWarm && StaleDetectionArmed(_lastConfig))
                 {
-                    var stt = TunnelUapi.Query("AlviZa");
-                    if (stt != null && stt.HasHandshake && stt.HandshakeAgeSec > StaleHandshakeSec)
+                    var stats = TunnelUapi.Query("AlviZa");
+                    if (stats != null && stats.HasHandshake && stats.HandshakeAgeSec > StaleHandshakeSec)
                     {
                         // Throttle (do NOT fall through to the counter-reset below): the stale path gets
                         // the SAME 5s→60s backoff schedule the down-path uses, and the counter resets
@@ -340,11 +340,11 @@ namespace AlviZa.Service.Vpn
                             if (!_wantConnected || _verified.Failed) return;
                             if (ScmHelper.QueryState("AlviZa") != ScmHelper.SERVICE_RUNNING) return;
                             if (DateTime.UtcNow < _healthIgnoreUntilUtc) return;
-                            var staleStt = TunnelUapi.Query("AlviZa");
-                            if (staleStt == null || !staleStt.HasHandshake || staleStt.HandshakeAgeSec <= StaleHandshakeSec) return;
+                            var staleStats = TunnelUapi.Query("AlviZa");
+                            if (staleStats == null || !staleStats.HasHandshake || staleStats.HandshakeAgeSec <= StaleHandshakeSec) return;
                             try
                             {
-                                SvcLog.Write($"reconnect monitor: service up but handshake stale ({staleStt.HandshakeAgeSec}s) — re-upping…");
+                                SvcLog.Write($"reconnect monitor: service up but handshake stale ({staleStats.HandshakeAgeSec}s) — re-upping…");
                                 ReupTunnelLocked();
                                 _reconnectAttempts = 0;
                                 _nextReconnectUtc = DateTime.MinValue;
@@ -365,14 +365,14 @@ namespace AlviZa.Service.Vpn
                 return;
             }
             // Only an absent or stopped service is re-upped; other pending states are left alone.
-            if (svc <= 1u)
+            if (svc <= ScmHelper.SERVICE_STOPPED)
             {
                 if (DateTime.UtcNow < _nextReconnectUtc) return; // backoff window — skip this tick
                 lock (_lock)
                 {
                     if (!_wantConnected || _verified.Failed) return;
-                    var now = ScmHelper.QueryState("AlviZa");
-                    if (now == ScmHelper.SERVICE_RUNNING || now == ScmHelper.SERVICE_START_PENDING) { _reconnectAttempts = 0; _nextReconnectUtc = DateTime.MinValue; return; }
+                    var state = ScmHelper.QueryState("AlviZa");
+                    if (state == ScmHelper.SERVICE_RUNNING || state == ScmHelper.SERVICE_START_PENDING) { _reconnectAttempts = 0; _nextReconnectUtc = DateTime.MinValue; return; }
                     try
                     {
                         SvcLog.Write($"reconnect monitor: tunnel down but wanted — re-upping (attempt {_reconnectAttempts + 1})…");
@@ -540,9 +540,8 @@ namespace AlviZa.Service.Vpn
                 bool hasWindow;
                 lock (_ksGate) hasWindow = _ks != null;
                 if (!hasWindow) return;
-                uint up;
-                up = ScmHelper.QueryState("AlviZa");
-                if (up == ScmHelper.SERVICE_RUNNING || up == ScmHelper.SERVICE_START_PENDING) { _ksDownSinceUtc = DateTime.MinValue; return; }
+                uint svc = ScmHelper.QueryState("AlviZa");
+                if (svc == ScmHelper.SERVICE_RUNNING || svc == ScmHelper.SERVICE_START_PENDING) { _ksDownSinceUtc = DateTime.MinValue; return; }
                 if (_ksDownSinceUtc == DateTime.MinValue) { _ksDownSinceUtc = DateTime.UtcNow; return; }
                 if ((DateTime.UtcNow - _ksDownSinceUtc) > TimeSpan.FromSeconds(120))
                 {
@@ -599,7 +598,7 @@ namespace AlviZa.Service.Vpn
                 var ep = _lastConfig == null ? null : ParseKsEndpoint(_lastConfig);
                 bool ksArmed = KillSwitchArmed();
                 _apcObserver.Observe(_wantConnected, svc, ScmHelper.SERVICE_RUNNING, stats, warmingUp, keepaliveArmed,
-                    hasHeavy, onHeavy, hasAlt, ep?.address, ep?.port ?? (ushort)0, ksArmed, DateTime.UtcNow);
+                    hasHeavy, onHeavy, hasAlt, ep?.address, ep?.port ?? 0, ksArmed, DateTime.UtcNow);
             }
             catch { }
         }
@@ -632,19 +631,19 @@ namespace AlviZa.Service.Vpn
                 bool ksArmed = KillSwitchArmed();
                 bool ksRequested = _ksRequested;
                 var decision = _apcActor.Decide(_wantConnected, svc, ScmHelper.SERVICE_RUNNING, stats, throttled, rxDelta, txDelta,
-                    warmingUp, keepaliveArmed, hasHeavy, onHeavy, hasAlt, ep?.address, ep?.port ?? (ushort)0,
+                    warmingUp, keepaliveArmed, hasHeavy, onHeavy, hasAlt, ep?.address, ep?.port ?? 0,
                     ksArmed, ksRequested, _apcGate, _apcKb, _apcTransportGuard, now);
                 if (!decision.WouldMove)
                 {
                     _apcGatedLast = null;
                     return;
                 }
-                if (decision.Lane == SafetyLane.Adaptation && decision.Confidence < 0.7)
+                if (decision.Lane == SafetyLane.Adaptation && decision.Confidence < ApcConfig.MinAdaptationActConfidence)
                 {
                     if (_apcGatedLast != decision.Move)
                     {
                         _apcGatedLast = decision.Move;
-                        SvcLog.Write($"apc: would {decision.Move} (class={decision.Class} conf={decision.Confidence:0.00}) below act-floor {0.7:0.00} - decide-only.");
+                        SvcLog.Write($"apc: would {decision.Move} (class={decision.Class} conf={decision.Confidence:0.00}) below act-floor {ApcConfig.MinAdaptationActConfidence:0.00} - decide-only.");
                     }
                     return;
                 }

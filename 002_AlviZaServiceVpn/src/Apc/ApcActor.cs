@@ -40,7 +40,7 @@ internal sealed class ApcActor
         bool heavyArmed,
         bool onHeavy,
         bool wgAlternateAvailable,
-        System.Net.IPAddress? endpointIp,
+        IPAddress? endpointIp,
         ushort endpointPort,
         bool ksArmed,
         bool ksActiveForSession,
@@ -60,11 +60,11 @@ internal sealed class ApcActor
 
             // ---- Sensor observations. ----
             string? fpKey = null;
-            bool fpChanged = false, netJustConnected = false;
+            bool fpChanged = false, roamSuppressed = false;
             try
             {
                 _salt ??= DeviceSalt.Get();
-                (fpKey, fpChanged, netJustConnected) = _fp.Probe(_salt, nowUtc);
+                (fpKey, fpChanged, roamSuppressed) = _fp.Probe(_salt, nowUtc);
             }
             catch { /* fail-safe: no fingerprint this tick */ }
 
@@ -81,16 +81,16 @@ internal sealed class ApcActor
 
             // Clean-internet probe: wanted while throttled or the handshake is stale/dead.
             CleanInternetProbeResult? cl = null;
-            var ihBucketNow = HandshakeBuckets.Classify(stats.HandshakeAgeSec, keepaliveArmed);
+            var handshakeBucket = HandshakeBuckets.Classify(stats.HandshakeAgeSec, keepaliveArmed);
             var clArmWanted = throttled
-                || ihBucketNow == HandshakeBucket.Stale || ihBucketNow == HandshakeBucket.Dead;
+                || handshakeBucket == HandshakeBucket.Stale || handshakeBucket == HandshakeBucket.Dead;
             try { cl = _cl.Probe(ksArmed, clArmWanted, nowUtc); } catch { }
 
             // DNS-tamper probe: gated the same way as the clean-internet probe.
             bool dnsTamper = false;
             if (throttled
-                || ihBucketNow == HandshakeBucket.Stale
-                || ihBucketNow == HandshakeBucket.Dead)
+                || handshakeBucket == HandshakeBucket.Stale
+                || handshakeBucket == HandshakeBucket.Dead)
             {
                 try { dnsTamper = _dns.Probe(nowUtc); } catch { }
             }
@@ -106,7 +106,7 @@ internal sealed class ApcActor
                 keepaliveArmed,
                 throttled,
                 ep, cl,
-                fpKey, fpChanged, netJustConnected, false,
+                fpKey, fpChanged, roamSuppressed, false,
                 dnsTamper,
                 true);
 
@@ -136,8 +136,8 @@ internal sealed class ApcActor
             }
             else
             {
-                var (moveFlag, lockFlag) = GuardianSeam.Resolve(decision.Lane, true, ksActiveForSession, ksArmed);
-                var laneOk = gate.CanConsume(decision.Lane, nowUtc, moveFlag, lockFlag);
+                var (holdRequired, guardianHolding) = GuardianSeam.Resolve(decision.Lane, true, ksActiveForSession, ksArmed);
+                var laneOk = gate.CanConsume(decision.Lane, nowUtc, holdRequired, guardianHolding);
                 var transportOk = transportGuard.AllowedNow(nowUtc);
                 grant = laneOk && transportOk ? "yes"
                     : !laneOk ? "no:budget"

@@ -76,7 +76,7 @@ internal static class ApcKnowledgeStore
         var info = new FileInfo(path);
         using var stream = info.Create(
             FileMode.CreateNew,
-            FileSystemRights.CreateFiles | FileSystemRights.ListDirectory,
+            FileSystemRights.WriteData | FileSystemRights.ReadData,
             FileShare.None,
             bufferSize: 4096,
             FileOptions.WriteThrough,

@@ -29,8 +29,8 @@ internal sealed class ApcObserver
             if (!wantConnected || serviceState != runningStateConst || stats == null)
                 return; // nothing to observe when the tunnel is not actively running
 
-            var rx = (long)stats.RxBytes;
-            var tx = (long)stats.TxBytes;
+            var rx = stats.RxBytes;
+            var tx = stats.TxBytes;
             var rxD = rx >= _prevRx ? rx - _prevRx : rx; // counter reset → full current value as delta
             var txD = tx >= _prevTx ? tx - _prevTx : tx;
             _prevRx = rx;

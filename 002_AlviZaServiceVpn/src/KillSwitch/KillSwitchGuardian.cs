@@ -214,7 +214,7 @@ internal sealed class KillSwitchGuardian : IDisposable
 
             var sub = SublayerKey;
             var rc = WfpNative.FwpmSubLayerDeleteByKey0(_engine, ref sub);
-            if (rc != 0 && rc != 0x80320007u /* FWP_E_SUBLAYER_NOT_FOUND */) Check(rc, "FwpmSubLayerDeleteByKey0");
+            if (rc != 0 && rc != WfpNative.FWP_E_SUBLAYER_NOT_FOUND) Check(rc, "FwpmSubLayerDeleteByKey0");
 
             var prov = ProviderKey;
             rc = WfpNative.FwpmProviderDeleteByKey0(_engine, ref prov);
@@ -405,8 +405,7 @@ internal sealed class KillSwitchGuardian : IDisposable
 
     private void DeleteByKeyIgnoreMissing(Guid key)
     {
-        var k = key;
-        var rc = WfpNative.FwpmFilterDeleteByKey0(_engine, ref k);
+        var rc = WfpNative.FwpmFilterDeleteByKey0(_engine, ref key);
         if (rc != 0 && rc != WfpNative.FWP_E_FILTER_NOT_FOUND) Check(rc, "FwpmFilterDeleteByKey0");
     }
 
