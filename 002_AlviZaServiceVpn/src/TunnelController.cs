@@ -118,7 +118,7 @@ namespace AlviZa.Service.Vpn
             if (altConfigText != null) altConfigText = Ipv6LeakGuard.EnsureFullTunnel(altConfigText);
             if (heavyConfigText != null) heavyConfigText = Ipv6LeakGuard.EnsureFullTunnel(heavyConfigText);
 
-            // §2.5: the engine never installs/starts the tunnel service on an unvalidated config,
+            // The engine never installs/starts the tunnel service on an unvalidated config,
             // nor through parser-inconsistent secondary configs (bad fallback gets dropped, never run alone).
             var rejection = ConfGuard.Validate(configText);
             if (rejection != null)

@@ -9,11 +9,11 @@ internal static class ApcConfig
     public const bool SenseClean = true;
     public const bool SenseDns = true;
     public const bool Governor = true;
-    /// <summary>Upper-gear ascent arm, on with the Upper-gear cutover.</summary>
+    /// <summary>Upper-gear ascent arm.</summary>
     public const bool EnableAscendCloak = true;
     public const bool EnableDescendToFloor = false;
     public const bool EnableFallbackToWg = false;
     public const double MinAdaptationActConfidence = 0.7;
-    /// <summary>RESERVED, INERT. The APC data-canary (Upper-gear stage one) is retired; the commit signal is sustained tunnel data.</summary>
+    /// <summary>RESERVED, INERT. The APC data-canary is retired; the commit signal is sustained tunnel data.</summary>
     public const bool DataCanary = false;
 }

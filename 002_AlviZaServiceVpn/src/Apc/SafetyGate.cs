@@ -20,7 +20,7 @@ internal sealed class SafetyGate
     private DateTime _nextRecoveryUtc = DateTime.MinValue;
     private readonly List<DateTime> _adaptationMoveTimes = new();
 
-    /// <summary>PT-3.1 — non-consuming preflight for PlanAt.</summary>
+    /// <summary>Non-consuming preflight for PlanAt.</summary>
     public bool CanConsume(
         SafetyLane lane,
         DateTime nowUtc,
@@ -40,7 +40,7 @@ internal sealed class SafetyGate
         }
     }
 
-    /// <summary>PT-3.1 — consuming reservation for ApplyMove.</summary>
+    /// <summary>Consuming reservation for ApplyMove.</summary>
     public MoveTicket? TryConsume(
         SafetyLane lane,
         DateTime nowUtc,
@@ -82,7 +82,7 @@ internal sealed class SafetyGate
         }
     }
 
-    /// <summary>PT-3.5 — new tunnel generation clears failure backoff.</summary>
+    /// <summary>New tunnel generation clears failure backoff.</summary>
     public void ResetRecovery()
     {
         lock (_gate)

@@ -22,19 +22,15 @@ public enum HandshakeBucket
 }
 
 /// <summary>
-/// RUNG-1 CUTOVER (`rung-1-class-a.md` section F): The Move rename hard-swaps the rung-2 obfuscation switcher
-/// for the rung-1 identity-mix vocabulary. Three new Move constants, one per ¬L discipline arm (section C):
+/// The identity-mix vocabulary of moves. Three of them, one per ¬L discipline arm:
 /// <list type="bullet">
 ///   <item><description><see cref="AscendCloak"/> (L1 loosening arm at the floor, the XOR ascent BODY's
 ///     replacement): relax the ClientHello bucket; sub-staged BrowserSpoof then WebsiteSpoof then SizeCensorshipEvasion.</description></item>
-///   <item><description><see cref="DescendToFloor"/> (de-escalation / data-flow arm, section E amend-1):
+///   <item><description><see cref="DescendToFloor"/> (de-escalation / data-flow arm):
 ///     return to the matching F1 floor 13 = 55 21 53 compact ClientHello + ChaChaPoly framing.</description></item>
 ///   <item><description><see cref="FallbackToWg"/> (L3 floor arm, UdpOnly many-small-datagram, never TcpTraffic):
 ///     mediated fall to OutputMethod.ToWireGuard on the L3 floor.</description></item>
 /// </list>
-/// The legacy <c>AscendObfuscation</c> and <c>DescendToXor</c> constants are hard-deleted;
-/// the XOR machinery body STAYS uncatalled under L67 (`ApcXorCloakLadder.cs` post-swap, the <c>XorCloakLadder</c>
-/// test seam usage proof comment); the precedent is C6, never delete + reintroduce; the XOR ascent return is a future rung-1 measurement cutover.
 /// </summary>
 public enum Move
 {
@@ -59,10 +55,9 @@ public enum OffTunnelProbeResult
 /// <summary>
 /// RestrictionClass (13 values): HEALTHY and NO_INTERNET; ROAM; SERVICE_DOWN,
 /// HANDSHAKE_BLOCKED (THROTTLED_BLACKHOLE on stalled-flow corroboration), ENDPOINT_DEAD (THROTTLED_SHAPED
-/// on stalled-flow corroboration; SHAPED-only or TCP-285/204 alone is ENDPOINT_DEAD by INVERSION of OQ1),
+/// on stalled-flow corroboration; SHAPED-only or TCP-285/204 alone is ENDPOINT_DEAD),
 /// PORT_BLOCKED, DNS_TAMPER; THROTTLED_BLACKHOLE, THROTTLED_SHAPED; RESET_OR_FLAP_SUSPECTED; UNKNOWN_TARGETED,
 /// UNKNOWN_LOW_CONFIDENCE.
-/// BREAKING: No DCI root-cause token survives the rung-1 lane; historic anchor tokens remain only as audit evidence only.
 /// </summary>
 public enum RestrictionClass
 {
@@ -82,7 +77,7 @@ public enum RestrictionClass
 }
 
 /// <summary>
-/// OfferedSafetyLane, both fixed against the hard-block G5 walk, never offered together: Adaptation is a
+/// The two lanes, never offered together: Adaptation is a
 /// physical-change offer with a top-strata active-session consequence note; Recovery is an endpoint re-find
 /// offer with an L3-or-15-minute consequence note. Neither is consent-before-action theater.
 /// </summary>

@@ -3,38 +3,36 @@ namespace AlviZa.Service.Vpn.Apc.Executors;
 /// <summary>
 /// Host-action seam for the shared SwapExecutor. The four lockstep sites are NOT one verb here:
 /// ConnectAsync bring-up (WriteConf + InstallAndStart, with RunLeakScan/WfpIpv6 on the other lanes),
-/// S9 tier-0 (validate + write + bypass + promote + install + re-pin), VerifyAndRollbackAsync
+/// tier-0 (validate + write + bypass + promote + install + re-pin), VerifyAndRollbackAsync
 /// (commit destage OR revert rewrite-and-reinstall), and OnCoordinateUpperGearFiredAsync
 /// (SWAPPED: sets ActiveConf to the port-hopped conf, INSTALLED: restores ActiveConf on failure).
 /// </summary>
 internal interface ISwapHost
 {
-    // === BRING-UP (ConnectAsync): the seven-step wiring minus VerifyTunnelUpAsync (OD-1, class-a S2) ===
+    // === BRING-UP (ConnectAsync): the seven-step wiring minus VerifyTunnelUpAsync ===
     //
-    // OD-1 AMEND (class-a.txt S2, line 95): "ConnectAsync's step 4 becomes BringUp-only." The post-bring-up
-    // VerifyTunnelUpAsync handshake gate is REMOVED FROM THE MANAGER ENTIRELY. The tunnel service applies the
+    // The post-bring-up VerifyTunnelUpAsync handshake gate is REMOVED FROM THE MANAGER ENTIRELY. The tunnel service applies the
     // config and opens the tunnel; it now sets the ML lane to Connected on process start directly (see
     // VpnConnectionService.ConnectAsync), with zero handshake dependency. This removal resolves the
     // permanent `Disconnected(2)` wedge: the gate read the bash-only ApcPeerHandshakeCheck, returned false, and
-    // aborted before my ML lane re-read set it Connected. Coordinator-owned consequences of the OD-1 amend, all
+    // aborted before my ML lane re-read set it Connected. Coordinator-owned consequences, all
     // in ApcCoordinator rather than on this seam: (a) the promote step WriteTrojanHostname above, (b) the
     // OnTunnelStaleAsync gate via _suppressUpperGearStaleUntilUtc, (c) ML impassivity via the coordinator-armed
     // causal deadman in TunnelSession + SetPhysicalTimerResolutionOwner(Coordinator).
-    //   Forensic anchor: starttrace.log 08:44:05.341, VerifyTunnelUpAsync false -> return false.
     void WriteConf(string config);
     void InstallAndStart();
     void StartDnsPin(string config);
     void StartEndpointBypass(string config);
     void StartKillSwitch(string config);
 
-    // === S7 UPPER-GEAR LANE (OnCoordinateUpperGearFiredAsync) ===
-    /// <summary>BakeAndFilter OR JsonElement.TryParse OR re-bake check, plus the -Live pass that currently
-    /// lives inline at line 281 carried over as-is. Returns the error text, otherwise null.
+    // === UPPER-GEAR LANE (OnCoordinateUpperGearFiredAsync) ===
+    /// <summary>BakeAndFilter OR JsonElement.TryParse OR re-bake check, plus the -Live pass
+    /// carried over as-is. Returns the error text, otherwise null.
     ///
     /// Build spawns herd-partition.ps1; the hard cap targets Apply alone. Since
     /// Copy-Item does NOT preserve the timestamps the partition derives from (CreationTimeUtc = now,
     /// LastWriteTimeUtc = 1601), the bash-ml-geometry.conf is materialized from the BASE AFTER the bake, before the
-    /// candidate is staged. While the renderer is unsigned this is a no-op carry-over; once #40 lands,
+    /// candidate is staged. While the renderer is unsigned this is a no-op carry-over;
     /// isHeavyAscent is what controls that bake's cost.</summary>
     string? ValidateCandidate(string candidateConfig, string baseConfig, bool isHeavyAscent);
 
@@ -43,9 +41,9 @@ internal interface ISwapHost
     /// <summary>AdoptReapedHandoff, else File.Move(overwrite: false), else re-resolve-and-retry-once.</summary>
     bool PromoteStaged();
     void DeleteStaged();
-    /// <summary>AddAndValidate for line 290's 'RCODE=REFUSED' check.</summary>
+    /// <summary>AddAndValidate for the 'RCODE=REFUSED' check.</summary>
     bool AddBypass(string config);
 
-    // === S8 COMMIT PATH (VerifyAndRollbackAsync) === destaging is lane-neutral; re-pin/rewrite fire only on revert ===
+    // === COMMIT PATH (VerifyAndRollbackAsync) === destaging is lane-neutral; re-pin/rewrite fire only on revert ===
     // (InstallAndStart/StartDnsPin above are reused as-is for the revert arm.)
 }

@@ -1,9 +1,9 @@
 namespace AlviZa.Service.Vpn.Apc.Executors;
 
 /// <summary>
-/// C7 THE one bring-up path. Collapses ConnectAsync's three call sites onto one executor with one surface.
+/// The one bring-up path. Collapses ConnectAsync's three call sites onto one executor with one surface.
 /// The StartAdapter call site also re-pins (DNS lock + endpoint bypass + kill switch), via
-/// <see cref="RepinAdapter"/>, because a cross-provider port-hop or carrier-changing rung-1 swap crosses an endpoint while the adapter is live.
+/// <see cref="RepinAdapter"/>, because a cross-provider port-hop or carrier-changing swap crosses an endpoint while the adapter is live.
 /// </summary>
 internal sealed class SwapExecutor
 {
@@ -32,14 +32,14 @@ internal sealed class SwapExecutor
     {
         if (_host.ValidateCandidate(ctx.CandidateConfig, ctx.BaseConfig, ctx.IsHeavyAscent) is not null) return false;
         _host.WriteStaged(ctx.CandidateConfig);
-        if (!_host.AddBypass(ctx.CandidateConfig)) { _host.DeleteStaged(); return false; }   // H5 amb-4: before install, else the tunnel self-sabotages
+        if (!_host.AddBypass(ctx.CandidateConfig)) { _host.DeleteStaged(); return false; }   // before install, else the tunnel self-sabotages
         if (!_host.PromoteStaged()) { _host.DeleteStaged(); return false; }
         _host.InstallAndStart();
         RepinAdapter(ctx.CandidateConfig);      // re-pin after the endpoint change
         return true;
     }
 
-    /// <summary>C8: destaging-level only. The pre-existing conf-change-while-confirming gap is a documented follow-up.</summary>
+    /// <summary>Destaging-level only.</summary>
     public void Commit(MoveContext ctx) => _host.DeleteStaged();
 
     public void Revert(MoveContext ctx)

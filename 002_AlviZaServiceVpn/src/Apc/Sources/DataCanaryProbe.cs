@@ -4,11 +4,11 @@ using AlviZa.Build;
 
 namespace AlviZa.Service.Vpn.Apc.Sources;
 
-/// <summary>DataCanaryProbe (class-a.txt C3, OD-2): the APC data-canary (HTTPS GET with per-request nonce to <c>/v1/apc/health</c>).
+/// <summary>DataCanaryProbe: the APC data-canary (HTTPS GET with per-request nonce to <c>/v1/apc/health</c>).
 /// Binary-only success: body contains <c>"apc":"ok"</c> AND echoes the 16-hex-char <c>n</c> we sent.
-/// Uncached, or the canary is useless; 3 s connect/4 s total. OD-2 KNOWN REGRESSION, logged but not mitigated:
+/// Uncached, or the canary is useless; 3 s connect/4 s total. Known regression, logged but not mitigated:
 /// the single host is a cover-credibility liability, defer only to a Browser-Mimic lane.
-/// Returns false whether the canary is *provably dead* or *unknown*; the caller (D2) waits for TCP-established if unknown.</summary>
+/// Returns false whether the canary is *provably dead* or *unknown*; the caller waits for TCP-established if unknown.</summary>
 internal static class DataCanaryProbe
 {
     private const string CanaryUrl = "https://api.alviza.example/v1/apc/health";
