@@ -173,7 +173,7 @@ public sealed class KeyApiStubServer : IDisposable
 
     private Reply PayPage(string orderId) => _orders.ContainsKey(orderId)
         ? new Reply(200,
-            $"AlviZa key API stand-in, not a payment page: nothing is charged here.\n"
+            "AlviZa key API stand-in, not a payment page: nothing is charged here.\n"
             + $"Order {orderId} stays pending until a test marks it paid.\n",
             "text/plain; charset=utf-8")
         : new Reply(404, "AlviZa key API stand-in: no such order.\n", "text/plain; charset=utf-8");

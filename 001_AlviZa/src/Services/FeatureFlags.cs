@@ -13,70 +13,70 @@ namespace AlviZa.Services;
 public static class FeatureFlags
 {
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
-    private static readonly Dto _d = Load();
+    private static readonly Dto _flags = Load();
     private static string File => Path.Combine(AppPaths.DataDir, "feature_flags.json");
 
     public static event Action? Changed;
 
     public static bool ConfirmDisconnect
     {
-        get => _d.ConfirmDisconnect;
-        set { Set(b => _d.ConfirmDisconnect = b, value); }
+        get => _flags.ConfirmDisconnect;
+        set { Set(b => _flags.ConfirmDisconnect = b, value); }
     }
 
     public static bool ConnectOnLaunch
     {
         // Smoke build must never auto-connect against production nodes.
-        get => !BuildIdentity.IsSmoke && _d.ConnectOnLaunch;
-        set { if (!BuildIdentity.IsSmoke) Set(b => _d.ConnectOnLaunch = b, value); }
+        get => !BuildIdentity.IsSmoke && _flags.ConnectOnLaunch;
+        set { if (!BuildIdentity.IsSmoke) Set(b => _flags.ConnectOnLaunch = b, value); }
     }
 
     public static bool AutoSelectFastest
     {
-        get => _d.AutoSelectFastest;
-        set { Set(b => _d.AutoSelectFastest = b, value); }
+        get => _flags.AutoSelectFastest;
+        set { Set(b => _flags.AutoSelectFastest = b, value); }
     }
 
     public static bool AutoUpdateCheck
     {
-        get => !BuildIdentity.IsSmoke && _d.AutoUpdateCheck;
-        set { if (!BuildIdentity.IsSmoke) Set(b => _d.AutoUpdateCheck = b, value); }
+        get => !BuildIdentity.IsSmoke && _flags.AutoUpdateCheck;
+        set { if (!BuildIdentity.IsSmoke) Set(b => _flags.AutoUpdateCheck = b, value); }
     }
 
     public static bool BlockScreenCapture
     {
-        get => _d.BlockScreenCapture;
-        set { Set(b => _d.BlockScreenCapture = b, value); }
+        get => _flags.BlockScreenCapture;
+        set { Set(b => _flags.BlockScreenCapture = b, value); }
     }
 
     public static bool KeepScreenOn
     {
-        get => _d.KeepScreenOn;
-        set { Set(b => _d.KeepScreenOn = b, value); }
+        get => _flags.KeepScreenOn;
+        set { Set(b => _flags.KeepScreenOn = b, value); }
     }
 
     public static bool ConnectSound
     {
-        get => _d.ConnectSound;
-        set { Set(b => _d.ConnectSound = b, value); }
+        get => _flags.ConnectSound;
+        set { Set(b => _flags.ConnectSound = b, value); }
     }
 
     public static bool MinimizeToTrayOnClose
     {
-        get => _d.MinimizeToTrayOnClose;
-        set { Set(b => _d.MinimizeToTrayOnClose = b, value); }
+        get => _flags.MinimizeToTrayOnClose;
+        set { Set(b => _flags.MinimizeToTrayOnClose = b, value); }
     }
 
     public static bool KillSwitch
     {
-        get => _d.KillSwitch;
-        set { Set(b => _d.KillSwitch = b, value); }
+        get => _flags.KillSwitch;
+        set { Set(b => _flags.KillSwitch = b, value); }
     }
 
     public static bool KillSwitchAllowLocalNetwork
     {
-        get => _d.KillSwitchAllowLocalNetwork;
-        set { Set(b => _d.KillSwitchAllowLocalNetwork = b, value); }
+        get => _flags.KillSwitchAllowLocalNetwork;
+        set { Set(b => _flags.KillSwitchAllowLocalNetwork = b, value); }
     }
 
     private static void Set(Action<bool> assign, bool value)
@@ -90,7 +90,7 @@ public static class FeatureFlags
     {
         try
         {
-            if (File != null && System.IO.File.Exists(File))
+            if (System.IO.File.Exists(File))
                 return JsonSerializer.Deserialize<Dto>(System.IO.File.ReadAllText(File)) ?? new Dto();
         }
         catch { }
@@ -99,7 +99,7 @@ public static class FeatureFlags
 
     private static void Save()
     {
-        try { System.IO.File.WriteAllText(File!, JsonSerializer.Serialize(_d, Json)); } catch { }
+        try { System.IO.File.WriteAllText(File, JsonSerializer.Serialize(_flags, Json)); } catch { }
     }
 
     private sealed class Dto

@@ -124,7 +124,6 @@ namespace AlviZa.Theme
             // On Light the deep accent is used so it stays legible on white;
             // on Dark it keeps the base tint. Glow follows it.
             var accentBase = p.IsLight ? accent.Deep : accent.Base;
-            var readableAccent = accentBase;
 
             Brush("Brush.Background", p.Background);
             Brush("Brush.Surface", p.Surface);
@@ -138,20 +137,20 @@ namespace AlviZa.Theme
             Brush("Brush.ScrimSurface", p.ScrimSurface);
             Brush("Brush.AccentBase", accentBase);
             Brush("Brush.AccentDim", accent.Dim);
-            Brush("Brush.AccentGlow", readableAccent);
+            Brush("Brush.AccentGlow", accentBase);
             Brush("Brush.OnAccent", p.OnAccent);
             Brush("Brush.Error", ZenletecPalette.ErrorRed);
 
             // Derived washes for glows/tints (derived from the selected accent so
             // they follow it).
-            Brush("Brush.AccentSoft", Hex.WithAlpha(readableAccent, p.IsLight ? 0.45 : 0.4));
+            Brush("Brush.AccentSoft", Hex.WithAlpha(accentBase, p.IsLight ? 0.45 : 0.4));
             Brush("Brush.CardWash", Hex.WithAlpha(accentBase, 0.07));
             Brush("Brush.CardWashStrong", Hex.WithAlpha(accentBase, 0.12));
             Brush("Brush.SavingsWash", Hex.WithAlpha(accentBase, 0.10));
             // Raw colours kept in the dictionary as well.
             res["Color.AccentBase"] = accentBase;
             res["Color.AccentDim"] = accent.Dim;
-            res["Color.AccentGlow"] = readableAccent;
+            res["Color.AccentGlow"] = accentBase;
             res["Color.Background"] = p.Background;
             res["Color.Surface"] = p.Surface;
 
@@ -207,7 +206,7 @@ namespace AlviZa.Theme
                     RadiusX = 0.5, RadiusY = 0.5,
                     GradientStops = new GradientStopCollection
                     {
-                        new GradientStop(Hex.WithAlpha(readableAccent, 0.16), 0.0),
+                        new GradientStop(Hex.WithAlpha(accentBase, 0.16), 0.0),
                         new GradientStop(Colors.Transparent, 1.0),
                     },
                 })
@@ -216,8 +215,8 @@ namespace AlviZa.Theme
             // Comet gradient: the bright end is lifted toward white in dark mode
             // and nudged toward black in light mode.
             var accentBright = dark
-                ? MixToward(readableAccent, Colors.White, 0.35)
-                : MixToward(readableAccent, Colors.Black, 0.30);
+                ? MixToward(accentBase, Colors.White, 0.35)
+                : MixToward(accentBase, Colors.Black, 0.30);
             res["Brush.Comet"] = Freeze(new LinearGradientBrush
             {
                 StartPoint = new Point(0, 0), EndPoint = new Point(1, 0),          // horizontal = the comet sweeps L→R
@@ -225,7 +224,7 @@ namespace AlviZa.Theme
                 {
                     new GradientStop(Colors.Transparent, 0.0),
                     new GradientStop(Hex.WithAlpha(accentBase, 0.55), 0.35),
-                    new GradientStop(readableAccent, 0.78),
+                    new GradientStop(accentBase, 0.78),
                     new GradientStop(accentBright, 1.0),
                 },
             });
@@ -253,8 +252,8 @@ namespace AlviZa.Theme
             {
                 // Accent aurora over a near-black, with the accent mixed toward
                 // white for the ice colour.
-                var glassDeep = MixToward(Hex.C("#070710"), accent.Dim, 0.32);
-                var glassUltra = MixToward(accentBase, Hex.C("#EAF4FF"), 0.58);
+                var glassDeep = MixToward(Hex.ToColor("#070710"), accent.Dim, 0.32);
+                var glassIce = MixToward(accentBase, Hex.ToColor("#EAF4FF"), 0.58);
                 res["Brush.Atmosphere"] = Freeze(new RadialGradientBrush
                 {
                     GradientOrigin = new Point(0.5, 0.34), Center = new Point(0.5, 0.34), RadiusX = .95, RadiusY = .95,
@@ -265,7 +264,7 @@ namespace AlviZa.Theme
                         new GradientStop(glassDeep, 1.0),
                     },
                 });
-                res["Color.GlassIce"] = glassUltra;
+                res["Color.GlassIce"] = glassIce;
             }
             else if (_skin == ZenletecSkin.Onyx)
             {
@@ -275,9 +274,9 @@ namespace AlviZa.Theme
                     StartPoint = new Point(0, 0), EndPoint = new Point(1, 1),
                     GradientStops = new GradientStopCollection
                     {
-                        new GradientStop(Hex.C("#0A0A0C"), 0.0),
-                        new GradientStop(Hex.C("#000000"), 0.55),
-                        new GradientStop(Hex.C("#000000"), 1.0),
+                        new GradientStop(Hex.ToColor("#0A0A0C"), 0.0),
+                        new GradientStop(Hex.ToColor("#000000"), 0.55),
+                        new GradientStop(Hex.ToColor("#000000"), 1.0),
                     },
                 });
             }

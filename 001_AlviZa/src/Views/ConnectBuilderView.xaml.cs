@@ -47,8 +47,8 @@ public partial class ConnectBuilderView : UserControl
         }
         // Strip the bottom margin from the last row so the expander's own margin is what shapes
         // the gap before the next section card. The other rows keep their 8px stack spacing.
-        var last = PrimaryMoreList.Children.Count;
-        if (last > 0 && PrimaryMoreList.Children[last - 1] is FrameworkElement lastFe)
+        var count = PrimaryMoreList.Children.Count;
+        if (count > 0 && PrimaryMoreList.Children[count - 1] is FrameworkElement lastFe)
             lastFe.Margin = new Thickness(0);
     }
 
@@ -139,7 +139,7 @@ public partial class ConnectBuilderView : UserControl
             var adv = b.AdvancedOrAuto;
 
             MtuAuto.IsChecked = adv.Mtu == null;
-            MtuSlider.Value = adv.Mtu ?? 1280;
+            MtuSlider.Value = adv.Mtu ?? AdvancedParams.MtuMin;
             MtuSlider.IsEnabled = adv.Mtu != null;
             MtuValue.Text = adv.Mtu?.ToString() ?? "Авто";
 

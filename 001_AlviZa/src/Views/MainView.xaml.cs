@@ -55,7 +55,7 @@ namespace AlviZa.Views
             _trayExpanded = !_trayExpanded;
             double targetMaxHeight = _trayExpanded ? ExpandedHeight : CollapsedCardHeight();
 
-            var collapse = new DoubleAnimation(
+            var animation = new DoubleAnimation(
                 ServerList.ActualHeight > 1 ? ServerList.ActualHeight : ServerList.MaxHeight,
                 targetMaxHeight,
                 TimeSpan.FromMilliseconds(200))
@@ -66,7 +66,7 @@ namespace AlviZa.Views
 
             if (!_trayExpanded)
             {
-                collapse.Completed += (_, _) =>
+                animation.Completed += (_, _) =>
                 {
                     // Выбранную карточку подтягиваем в видимую область.
                     if (ServerList.SelectedItem != null)
@@ -76,7 +76,7 @@ namespace AlviZa.Views
                 };
             }
 
-            ServerList.BeginAnimation(MaxHeightProperty, collapse);
+            ServerList.BeginAnimation(MaxHeightProperty, animation);
         }
 
         // Высота одной свёрнутой карточки + её Margin.
@@ -115,7 +115,6 @@ namespace AlviZa.Views
             _pressedCard = item;
             _longPressFired = false;
             _longPressTimer.Start();
-            return;
         }
 
         void OnServerPreviewMouseUp(object sender, MouseButtonEventArgs e)
@@ -177,8 +176,7 @@ namespace AlviZa.Views
                 return "Не выбран";
             }
 
-            MainViewModel? viewModel = DataContext as MainViewModel;
-            return viewModel is { IsConnected: true }
+            return DataContext is MainViewModel { IsConnected: true }
                 ? "Выбран • соединение установлено"
                 : "Выбран • соединение не установлено";
         }

@@ -25,14 +25,13 @@ public sealed class ConnectionAttemptPlan
     private void Fill(int selectedIndex, ConnectionAttempt? excluding)
     {
         _remaining.Clear();
-        var targets = _servers;
-        if (targets.Count == 0) return;
+        if (_servers.Count == 0) return;
 
         var start = IndexOfServer(selectedIndex);
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        for (var offset = 0; offset < targets.Count; offset++)
+        for (var offset = 0; offset < _servers.Count; offset++)
         {
-            var target = targets[(start + offset) % targets.Count];
+            var target = _servers[(start + offset) % _servers.Count];
             if (target.PreferLink) AddLink(target);
             if (target.AllowDirect && !string.IsNullOrWhiteSpace(target.ServerHost)
                 && seen.Add("direct:" + target.ServerHost))
