@@ -90,11 +90,10 @@ internal sealed class KillSwitchGuardian : IDisposable
         var rc = WfpNative.FwpmProviderAdd0(_engine, ref provider, IntPtr.Zero);
         if (rc != 0 && rc != WfpNative.FWP_E_ALREADY_EXISTS) Check(rc, "FwpmProviderAdd0");
 
-        var key = ProviderKey;
         var keyPtr = Marshal.AllocHGlobal(Marshal.SizeOf<Guid>());
         try
         {
-            Marshal.StructureToPtr(key, keyPtr, false);
+            Marshal.StructureToPtr(ProviderKey, keyPtr, false);
             var sublayer = new WfpNative.FWPM_SUBLAYER0
             {
                 subLayerKey = SublayerKey,
